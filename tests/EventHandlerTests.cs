@@ -1,5 +1,5 @@
 /*
- * EventHandler as the queue consumer drives it: bodies it finishes or passes over, and a message
+ * EventHandler as the queue consumer drives it: bodies it finishes or throws back, and a message
  * whose handling keeps failing.
  */
 using NLog;
@@ -7,8 +7,8 @@ using NLog.Targets;
 using NsqSharp;
 using System;
 using System.Configuration;
+using System.Linq;
 using System.Text;
-using System.Threading;
 using Xunit;
 
 namespace IncidentReporter.DynamicsIntegration.Tests
@@ -22,31 +22,13 @@ namespace IncidentReporter.DynamicsIntegration.Tests
             public void Finish() { Finished = true; }
         }
 
-        class FailingHandler : IHandler
-        {
-            public int Attempts;
-            public readonly ManualResetEvent Failed = new ManualResetEvent(false);
-
-            public void HandleMessage(IMessage message)
-            {
-                Attempts++;
-                throw new InvalidOperationException();
-            }
-
-            public void LogFailedMessage(IMessage message)
-            {
-                new BLL.EventHandler().LogFailedMessage(message);
-                Failed.Set();
-            }
-        }
-
         [Fact]
-        public void EmptyBodyIsFinishedAndABodyThatIsNotJsonIsPassedOver()
+        public void EmptyBodyIsFinishedAndABodyThatIsNotJsonIsThrownBack()
         {
             TestMessage empty = new TestMessage { Body = Encoding.UTF8.GetBytes(" ") };
             TestMessage notJson = new TestMessage { Body = Encoding.UTF8.GetBytes("not json") };
             new BLL.EventHandler().HandleMessage(empty);
-            new BLL.EventHandler().HandleMessage(notJson);
+            Assert.ThrowsAny<Exception>(() => new BLL.EventHandler().HandleMessage(notJson));
             Assert.True(empty.Finished);
             Assert.False(notJson.Finished);
         }
@@ -57,16 +39,16 @@ namespace IncidentReporter.DynamicsIntegration.Tests
             MemoryTarget memory = new MemoryTarget { Layout = "${level}|${logger}|${message}" };
             NLog.Config.SimpleConfigurator.ConfigureForTargetLogging(memory, LogLevel.Error);
             string topic = "failing-" + Guid.NewGuid();
-            FailingHandler handler = new FailingHandler();
+            string failed = "Error|IncidentReporter.DynamicsIntegration.BLL.EventHandler|NsqSharp.Message";
             Consumer consumer = new Consumer(topic, "test");
-            consumer.AddHandler(handler, 1);
+            consumer.AddHandler(new BLL.EventHandler(), 1);
             consumer.ConnectToNsqLookupd(ConfigurationManager.AppSettings["HOST_ADDRESS"]);
-            Database.Publish(topic, "{}");
+            Database.Publish(topic, "not json");
 
-            Assert.True(handler.Failed.WaitOne(TimeSpan.FromSeconds(20)));
+            Database.WaitFor(() => memory.Logs.Contains(failed));
             consumer.Stop();
-            Assert.Equal(5, handler.Attempts);
-            Assert.Contains("Error|IncidentReporter.DynamicsIntegration.BLL.EventHandler|NsqSharp.Message", memory.Logs);
+            Assert.Equal(5, memory.Logs.Count(log => log.StartsWith("Error|") && log.Contains("JsonReaderException")));
+            Assert.Contains(failed, memory.Logs);
         }
     }
 }

@@ -66,7 +66,8 @@ namespace IncidentReporter.DynamicsIntegration.Tests
             _synchronizer.SyncIncidentToDynamics(seed.IncidentId);
 
             Entity incident = Fetch("incident", "title", uid).Single();
-            Entity account = Fetch("account", "accountnumber", uid).Single();
+            object organisationId = Database.Scalar("SELECT organisation_id FROM incidents WHERE id = @p0", seed.IncidentId);
+            Entity account = Fetch("account", "accountnumber", organisationId).Single();
             Assert.Equal("Description " + uid, incident["description"]);
             Assert.Equal(1, ((OptionSetValue)incident["statecode"]).Value);
             Assert.Equal("Org " + uid, account["name"]);
@@ -75,10 +76,12 @@ namespace IncidentReporter.DynamicsIntegration.Tests
             Assert.Equal(new[] { "image/png", "text/plain" }, notes.Select(n => n["mimetype"]));
             Assert.All(notes, n => Assert.Equal(Convert.ToBase64String(Encoding.UTF8.GetBytes((string)n["filename"])), n["documentbody"]));
 
-            // A second sync finds the account by its number and creates no other.
-            _synchronizer.SyncIncidentToDynamics(seed.IncidentId);
+            // Another incident of the organisation finds the account by its number and creates no other.
+            object other = Database.Scalar(@"INSERT INTO incidents (organisation_id, incident_uid, incident_status)
+                                             VALUES (@p0, @p1, 0) RETURNING id", organisationId, "other " + uid);
+            _synchronizer.SyncIncidentToDynamics((int)other);
             Assert.Equal(2, Fetch("incident", "customerid", account.Id).Count);
-            Assert.Single(Fetch("account", "accountnumber", uid));
+            Assert.Single(Fetch("account", "accountnumber", organisationId));
         }
 
         [Fact]

@@ -63,10 +63,11 @@ namespace IncidentReporter.DynamicsIntegration.BLL
                 }
                 catch (Exception ex)
                 {
-                    // The exception is logged and not rethrown, so HandleMessage returns normally
-                    // after a failed sync.
+                    // The exception is logged and rethrown, so the queue hands the message over
+                    // again and, once its attempts run out, to LogFailedMessage.
                     _objLogger.Error(ex);
                     _objLogger.Info("### End Event Execution ###");
+                    throw;
                 }
             }
         }

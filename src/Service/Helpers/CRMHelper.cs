@@ -60,7 +60,7 @@ namespace IncidentReporter.DynamicsIntegration.Service.Helpers
                 incident.Attributes["statecode"] = new OptionSetValue(1);
             }
 
-            Entity account = GetAccountDetails(incidentDetails.IncidentUid, service);
+            Entity account = GetAccountDetails(incidentDetails.OrganisationId.ToString(), service);
             if (account != null)
             {
                 incident.Attributes["customerid"] = new EntityReference(account.LogicalName, account.Id);
@@ -69,7 +69,7 @@ namespace IncidentReporter.DynamicsIntegration.Service.Helpers
             {
                 Entity accountDetails = new Entity("account");
                 accountDetails.Attributes["name"] = incidentDetails.OrganisationName;
-                accountDetails.Attributes["accountnumber"] = incidentDetails.IncidentUid;
+                accountDetails.Attributes["accountnumber"] = incidentDetails.OrganisationId.ToString();
                 Guid accountId = service.Create(accountDetails);
                 incident.Attributes["customerid"] = new EntityReference("account", accountId);
             }
@@ -117,7 +117,7 @@ namespace IncidentReporter.DynamicsIntegration.Service.Helpers
             }
         }
 
-        private static Entity GetAccountDetails(string incidentUid, IOrganizationService service)
+        private static Entity GetAccountDetails(string accountNumber, IOrganizationService service)
         {
             Entity account = null;
             string strFetch = string.Format(@"<fetch version='1.0' output-format='xml - platform' mapping='logical' distinct='false'>  
@@ -133,7 +133,7 @@ namespace IncidentReporter.DynamicsIntegration.Service.Helpers
                                               <condition attribute='statecode' operator='eq' value='0' />
                                             </filter>
                                           </entity>
-                                            </fetch>", System.Security.SecurityElement.Escape(incidentUid));
+                                            </fetch>", System.Security.SecurityElement.Escape(accountNumber));
             FetchExpression expression = new FetchExpression(strFetch);
             EntityCollection response = service.RetrieveMultiple(expression);
             if (response.Entities.Count > 0)
