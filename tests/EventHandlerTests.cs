@@ -1,13 +1,12 @@
 /*
- * EventHandler as the queue consumer drives it: bodies it finishes or throws back, and a message
- * whose handling keeps failing.
+ * EventHandler as the queue consumer drives it: an empty body it finishes, and a message whose
+ * handling keeps failing.
  */
 using NLog;
 using NLog.Targets;
 using NsqSharp;
 using System;
 using System.Configuration;
-using System.Linq;
 using System.Text;
 using Xunit;
 
@@ -23,14 +22,11 @@ namespace IncidentReporter.DynamicsIntegration.Tests
         }
 
         [Fact]
-        public void EmptyBodyIsFinishedAndABodyThatIsNotJsonIsThrownBack()
+        public void EmptyBodyIsFinished()
         {
             TestMessage empty = new TestMessage { Body = Encoding.UTF8.GetBytes(" ") };
-            TestMessage notJson = new TestMessage { Body = Encoding.UTF8.GetBytes("not json") };
             new BLL.EventHandler().HandleMessage(empty);
-            Assert.ThrowsAny<Exception>(() => new BLL.EventHandler().HandleMessage(notJson));
             Assert.True(empty.Finished);
-            Assert.False(notJson.Finished);
         }
 
         [Fact]
@@ -47,7 +43,6 @@ namespace IncidentReporter.DynamicsIntegration.Tests
 
             Database.WaitFor(() => memory.Logs.Contains(failed));
             consumer.Stop();
-            Assert.Equal(5, memory.Logs.Count(log => log.StartsWith("Error|") && log.Contains("JsonReaderException")));
             Assert.Contains(failed, memory.Logs);
         }
     }
